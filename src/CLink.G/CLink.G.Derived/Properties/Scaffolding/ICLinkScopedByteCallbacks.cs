@@ -1,0 +1,11 @@
+namespace LorraLia.CLink;
+
+internal interface ICLinkScopedMessageReader
+{
+    CLinkStatus Read(ReadOnlySpan<byte> payload);
+}
+
+internal interface ICLinkScopedMessageWriter
+{
+    CLinkStatus Write(Span<byte> payload);
+}

@@ -1,0 +1,9 @@
+namespace LorraLia.CLink;
+
+public enum CLinkRpcOperationKind
+{
+    Unary,
+    ServerStreaming,
+    ClientStreaming,
+    DuplexStreaming,
+}

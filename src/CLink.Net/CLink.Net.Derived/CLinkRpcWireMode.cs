@@ -1,0 +1,7 @@
+namespace LorraLia.CLink;
+
+public enum CLinkRpcWireMode
+{
+    Version6,
+    Version5UnaryOnly,
+}

@@ -1,0 +1,6 @@
+namespace LorraLia.CLink.Scaffolding;
+
+internal static class CLinkStatusExtensions
+{
+    public static bool IsSuccess(this CLinkStatus status) => status == CLinkStatus.Ok;
+}

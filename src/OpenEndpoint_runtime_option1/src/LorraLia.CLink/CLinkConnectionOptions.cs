@@ -1,0 +1,6 @@
+namespace LorraLia.CLink;
+
+public sealed class CLinkConnectionOptions
+{
+    public uint TimeoutMs { get; init; } = 30_000;
+}

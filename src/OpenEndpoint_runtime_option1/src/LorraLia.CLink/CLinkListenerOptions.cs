@@ -1,0 +1,6 @@
+namespace LorraLia.CLink;
+
+public sealed class CLinkListenerOptions
+{
+    public required string Address { get; init; }
+}
