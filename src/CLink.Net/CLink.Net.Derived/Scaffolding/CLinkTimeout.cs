@@ -1,8 +1,10 @@
+using System.Runtime.CompilerServices;
+
 namespace LorraLia.CLink.Scaffolding;
 
 internal static class CLinkTimeout
 {
-    public static uint ToNativeMilliseconds(TimeSpan timeout, string parameterName)
+    public static uint ToNativeMilliseconds(TimeSpan timeout, [CallerArgumentExpression(nameof(timeout))] string parameterName = "timeout")
     {
         if (timeout == Timeout.InfiniteTimeSpan)
         {
