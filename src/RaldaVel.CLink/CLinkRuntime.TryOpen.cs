@@ -84,17 +84,17 @@ public sealed partial class CLinkRuntime
             var native = CreateNativeSessionOptions(options, addressPointer, address.Length);
             var nativeConnection = CLinkNativeConnectionOptions.Create();
             nativeConnection.TimeoutMs = connectionOptions.TimeoutMs;
-            var version = CLinkNativeChannelInfo.Create();
+            var info = CLinkNativeChannelInfo.Create();
             var status = NativeMethods.clink_connection_open_wait(
                 lease.Handle,
                 ref native,
                 CLinkTimeout.ToNativeMilliseconds(setupTimeout),
                 ref nativeConnection,
                 out var nativeConnectionHandle,
-                ref version);
+                ref info);
             if (status == CLinkStatus.Ok)
             {
-                connection = CLinkNativeHandleOwnership.AdoptConnection(nativeConnectionHandle, version, out channelInfo);
+                connection = CLinkNativeHandleOwnership.AdoptConnection(nativeConnectionHandle, info, out channelInfo);
                 return status;
             }
 
