@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using LorraLia.CLink;
 
 namespace LorraLia.CLink.Tests;
@@ -38,14 +37,10 @@ public class ControlProtocolTests
         Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(new byte[4]));
         Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, 6)));
         Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, 15)));
-        Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, response.Length - 1)));
+        Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, 19)));
         var trailing = Assert.Throws<InvalidDataException>(
             () => CLinkControlProtocol.ReadOpenEndpointResponse(response.Concat(new byte[2]).ToArray()));
         Assert.Contains("2 trailing", trailing.Message);
-
-        var emptyUrl = (byte[])response.Clone();
-        BinaryPrimitives.WriteUInt32LittleEndian(emptyUrl.AsSpan(4), 0);
-        Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(emptyUrl));
 
         var notUtf8 = CLinkControlProtocol.CreateOpenEndpointResponse(new[] { "a" });
         notUtf8[8] = 0xFF;

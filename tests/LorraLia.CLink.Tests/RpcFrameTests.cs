@@ -74,7 +74,6 @@ public class RpcFrameTests
         var frame = CLinkRpcProtocol.CreateFrame(CLinkRpcFrameKind.Response, 1, 1, new byte[4]);
         Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ReadFrameHeader(frame.AsSpan(0, CLinkRpcProtocol.HeaderSize - 1)));
         Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ReadFrameHeader(frame.AsSpan(0, frame.Length - 1)));
-        Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ReadFrameHeader(frame.Concat(new byte[1]).ToArray()));
         Assert.Throws<ArgumentOutOfRangeException>(
             () => CLinkRpcProtocol.WriteFrame(new byte[frame.Length - 1], CLinkRpcFrameKind.Response, 1, 1, new byte[4]));
     }

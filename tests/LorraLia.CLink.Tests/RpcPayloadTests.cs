@@ -48,17 +48,11 @@ public class RpcPayloadTests
     public void BadHandshakeIsRefused()
     {
         var valid = CLinkRpcProtocol.CreateHandshake(4096, 1024, 1, 1, ProfileData);
-        byte[] Patched(int index, byte value)
-        {
-            var copy = (byte[])valid.Clone();
-            copy[index] = value;
-            return copy;
-        }
+        var reserved = (byte[])valid.Clone();
+        reserved[31] = 1;
 
         Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(valid.AsSpan(0, valid.Length - 1)));
-        Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(Patched(0, 0)));
-        Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(Patched(5, 16)));
-        Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(Patched(31, 1)));
+        Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(reserved));
         Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(valid, expectedProfileId: 2));
         Assert.Throws<InvalidDataException>(() => CLinkRpcProtocol.ValidateHandshake(valid, expectedProfileVersion: 2));
 

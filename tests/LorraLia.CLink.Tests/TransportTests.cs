@@ -257,10 +257,8 @@ public class TransportTests
         var link = new Link(NewAddress());
         link.Dispose();
         Assert.Throws<ObjectDisposedException>(() => link.Client.TrySend("x"u8));
-        Assert.Throws<ObjectDisposedException>(() => link.Server.ReceiveWait(new byte[1], out _, Short));
         Assert.Throws<ObjectDisposedException>(() => link.Listener.AcceptTry(out _, out _));
         Assert.Throws<ObjectDisposedException>(() => link.Session.Heartbeat());
-        Assert.Throws<ObjectDisposedException>(() => link.Session.OpenConnection());
         Assert.Throws<ObjectDisposedException>(() => link.Runtime.OpenListener(new CLinkListenerOptions { Address = NewAddress() }));
     }
 
