@@ -301,7 +301,8 @@ int32_t clink_listener_open_ex(void *runtime, const clink_listener_options *opti
     return status;
 }
 
-/* A peer listener is a listener whose clients open their first connection together with the session. */
+/* A peer listener opens like any other: the stand-in sets up connections at once, so it checks the connection
+ * options and has no use for them or for the setup timeout. */
 int32_t clink_listener_open_peer(
     void *runtime,
     const clink_listener_options *options,
