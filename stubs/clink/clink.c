@@ -327,7 +327,7 @@ static int32_t try_accept_session(void *argp)
     accept_session_args *args = argp;
     session_end *end = args->listener->pending_sessions;
     if (!end)
-        return args->listener->closed ? CLINK_PEER_CLOSED : CLINK_WOULD_BLOCK;
+        return CLINK_WOULD_BLOCK;
     args->listener->pending_sessions = end->next_pending;
     fill_session_info(end->session, args->info);
     *args->out = end;
@@ -359,7 +359,7 @@ static int32_t try_accept(void *argp)
     accept_args *args = argp;
     connection_end *end = args->listener->pending_connections;
     if (!end)
-        return args->listener->closed ? CLINK_PEER_CLOSED : CLINK_WOULD_BLOCK;
+        return CLINK_WOULD_BLOCK;
     args->listener->pending_connections = end->next_pending;
     args->result->abi_version = CLINK_ABI_VERSION;
     fill_session_info(end->connection->session, &args->result->session);
@@ -391,15 +391,19 @@ int32_t clink_listener_accept_try(listener *l, void **out, clink_accept_result *
     return run_once(try_accept, &args);
 }
 
-int32_t clink_listener_cancel(listener *l)
+/* Makes the waits on one object return, those in progress and those that start after this. */
+static int32_t cancel(int *cancelled)
 {
-    if (!l)
-        return CLINK_INVALID_ARGUMENT;
     pthread_mutex_lock(&lock);
-    l->cancelled = 1;
+    *cancelled = 1;
     pthread_cond_broadcast(&changed);
     pthread_mutex_unlock(&lock);
     return CLINK_OK;
+}
+
+int32_t clink_listener_cancel(listener *l)
+{
+    return l ? cancel(&l->cancelled) : CLINK_INVALID_ARGUMENT;
 }
 
 /* Frees the address for another listener and refuses what is still waiting to be accepted. */
@@ -806,13 +810,7 @@ int32_t clink_connection_recv_handle_try(connection_end *end, clink_payload_hand
 
 int32_t clink_connection_cancel(connection_end *end)
 {
-    if (!end)
-        return CLINK_INVALID_ARGUMENT;
-    pthread_mutex_lock(&lock);
-    end->cancelled = 1;
-    pthread_cond_broadcast(&changed);
-    pthread_mutex_unlock(&lock);
-    return CLINK_OK;
+    return end ? cancel(&end->cancelled) : CLINK_INVALID_ARGUMENT;
 }
 
 int32_t clink_connection_close(connection_end *end)
