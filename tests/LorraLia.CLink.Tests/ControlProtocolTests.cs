@@ -38,6 +38,9 @@ public class ControlProtocolTests
         Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, 6)));
         Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, 15)));
         Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(response.AsSpan(0, 19)));
+        var overlong = CLinkControlProtocol.CreateOpenEndpointResponse(new[] { "clink://a" });
+        overlong[7] = 0x80;
+        Assert.Throws<InvalidDataException>(() => CLinkControlProtocol.ReadOpenEndpointResponse(overlong));
         var trailing = Assert.Throws<InvalidDataException>(
             () => CLinkControlProtocol.ReadOpenEndpointResponse(response.Concat(new byte[2]).ToArray()));
         Assert.Contains("2 trailing", trailing.Message);

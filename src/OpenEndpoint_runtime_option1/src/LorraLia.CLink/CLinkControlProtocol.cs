@@ -127,7 +127,7 @@ public static class CLinkControlProtocol
                 throw new InvalidDataException("OpenEndpoint response URL length is truncated.");
             }
 
-            var length = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(source.Slice(offset, 4)));
+            var length = unchecked((int)BinaryPrimitives.ReadUInt32LittleEndian(source.Slice(offset, 4)));
             offset += 4;
             if (length <= 0 || source.Length - offset < length)
             {
