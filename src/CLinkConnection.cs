@@ -1,7 +1,4 @@
-using System;
-using System.Buffers.Binary;
 using System.Runtime.InteropServices;
-using LorraLia.CLink.Interop;
 using LorraLia.CLink.Scaffolding;
 
 namespace LorraLia.CLink;

@@ -1,6 +1,3 @@
-using System;
-using LorraLia.CLink.Interop;
-
 namespace LorraLia.CLink;
 
 internal sealed partial class CLinkConnectionLease

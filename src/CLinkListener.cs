@@ -1,5 +1,3 @@
-using System;
-using LorraLia.CLink.Interop;
 using LorraLia.CLink.Scaffolding;
 
 namespace LorraLia.CLink;

@@ -1,6 +1,4 @@
-using System;
 using System.Text;
-using LorraLia.CLink.Interop;
 using LorraLia.CLink.Scaffolding;
 
 namespace LorraLia.CLink;

@@ -1,10 +1,3 @@
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using Microsoft.Win32.SafeHandles;
-using LorraLia.CLink.Interop;
 using LorraLia.CLink.Scaffolding;
 
 namespace LorraLia.CLink;

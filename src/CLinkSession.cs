@@ -1,8 +1,3 @@
-using System;
-using System.Buffers;
-using System.Runtime.CompilerServices;
-using Microsoft.Win32.SafeHandles;
-using LorraLia.CLink.Interop;
 using LorraLia.CLink.Scaffolding;
 
 namespace LorraLia.CLink;

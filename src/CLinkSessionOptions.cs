@@ -1,5 +1,3 @@
-using LorraLia.CLink.Scaffolding;
-
 namespace LorraLia.CLink;
 
 public sealed class CLinkSessionOptions

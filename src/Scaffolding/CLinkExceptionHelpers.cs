@@ -1,5 +1,3 @@
-using static LorraLia.CLink.Scaffolding.CLinkStatusExtensions;
-
 namespace LorraLia.CLink.Scaffolding;
 
 internal static class CLinkExceptionHelpers
