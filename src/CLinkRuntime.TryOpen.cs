@@ -38,13 +38,13 @@ public sealed partial class CLinkRuntime
         {
             var native = CLinkNativeListenerOptions.Create();
             native.Address = new CLinkUtf8Span { Data = addressPointer, Length = (ulong)address.Length };
-            var nativeConnection = CLinkNativeConnectionOptions.Create();
-            nativeConnection.TimeoutMs = connectionOptions.TimeoutMs;
+            var nativeConnectionOptions = CLinkNativeConnectionOptions.Create();
+            nativeConnectionOptions.TimeoutMs = connectionOptions.TimeoutMs;
             var status = NativeMethods.clink_listener_open_peer(
                 lease.Handle,
                 ref native,
                 CLinkTimeout.ToNativeMilliseconds(setupTimeout),
-                ref nativeConnection,
+                ref nativeConnectionOptions,
                 out var nativeListener);
             listener = status == CLinkStatus.Ok ? AdoptListener(nativeListener) : null;
             return status;
@@ -80,19 +80,19 @@ public sealed partial class CLinkRuntime
         fixed (byte* addressPointer = address)
         {
             var native = CreateNativeSessionOptions(options, addressPointer, address.Length);
-            var nativeConnection = CLinkNativeConnectionOptions.Create();
-            nativeConnection.TimeoutMs = connectionOptions.TimeoutMs;
+            var nativeConnectionOptions = CLinkNativeConnectionOptions.Create();
+            nativeConnectionOptions.TimeoutMs = connectionOptions.TimeoutMs;
             var info = CLinkNativeChannelInfo.Create();
             var status = NativeMethods.clink_connection_open_wait(
                 lease.Handle,
                 ref native,
                 CLinkTimeout.ToNativeMilliseconds(setupTimeout),
-                ref nativeConnection,
-                out var nativeConnectionHandle,
+                ref nativeConnectionOptions,
+                out var nativeConnection,
                 ref info);
             if (status == CLinkStatus.Ok)
             {
-                connection = CLinkNativeHandleOwnership.AdoptConnection(nativeConnectionHandle, info, out channelInfo);
+                connection = CLinkNativeHandleOwnership.AdoptConnection(nativeConnection, info, out channelInfo);
                 return status;
             }
 

@@ -77,11 +77,11 @@ public sealed class CLinkSession : IDisposable
         using var lease = new CLinkSafeHandleLease(handle, nameof(CLinkSession));
         var native = CLinkNativeConnectionOptions.Create();
         native.TimeoutMs = options.TimeoutMs;
-        var version = CLinkNativeChannelInfo.Create();
-        var status = NativeMethods.clink_connection_open_in_session(lease.Handle, ref native, out var nativeConnection, ref version);
+        var nativeInfo = CLinkNativeChannelInfo.Create();
+        var status = NativeMethods.clink_connection_open_in_session(lease.Handle, ref native, out var nativeConnection, ref nativeInfo);
         if (status == CLinkStatus.Ok)
         {
-            connection = CLinkNativeHandleOwnership.AdoptConnection(nativeConnection, version, out channelInfo);
+            connection = CLinkNativeHandleOwnership.AdoptConnection(nativeConnection, nativeInfo, out channelInfo);
             return status;
         }
 
