@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text;
 using LorraLia.CLink.Scaffolding;
 
 namespace LorraLia.CLink;
@@ -24,8 +26,7 @@ public sealed class CLinkConnection : IDisposable
 
     internal CLinkConnectionLease DangerousAddRefLease()
     {
-        bool addRef = false;
-        var connection = DangerousAddRefConnection(out addRef);
+        var connection = DangerousAddRefConnection(out var addRef);
         return new CLinkConnectionLease(handle, connection, addRef);
     }
 
@@ -330,7 +331,7 @@ internal sealed partial class CLinkConnectionLease : IDisposable
         connection = IntPtr.Zero;
     }
 
-    [UnmanagedCallersOnly(CallConvs = new[] { typeof(System.Runtime.CompilerServices.CallConvCdecl) })]
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static unsafe CLinkStatus ScopedSendCallback(
         IntPtr payload,
         ulong payloadCapacity,
@@ -359,7 +360,7 @@ internal sealed partial class CLinkConnectionLease : IDisposable
         }
     }
 
-    [UnmanagedCallersOnly(CallConvs = new[] { typeof(System.Runtime.CompilerServices.CallConvCdecl) })]
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static unsafe CLinkStatus ScopedReceiveCallback(
         IntPtr payload,
         ulong payloadLength,
@@ -408,7 +409,7 @@ public static class CLinkConnectionExtensions
     {
         ArgumentNullException.ThrowIfNull(connection);
         ReadOnlySpan<T> source = stackalloc T[1] { value };
-        var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(source);
+        var bytes = MemoryMarshal.AsBytes(source);
         CLinkExceptionHelpers.ThrowIfFailed(connection.SendWait(bytes, timeout), "CLink write");
     }
 
@@ -416,16 +417,15 @@ public static class CLinkConnectionExtensions
         where T : unmanaged
     {
         ArgumentNullException.ThrowIfNull(connection);
-        T value = default!;
-        Span<T> target = stackalloc T[1] { value };
-        var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(target);
+        Span<T> target = stackalloc T[1];
+        var bytes = MemoryMarshal.AsBytes(target);
         var status = connection.ReceiveWait(bytes, out var receivedLength, timeout);
         CLinkExceptionHelpers.ThrowIfFailed(status, "CLink read");
 
-        var expectedLength = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
+        var expectedLength = Unsafe.SizeOf<T>();
         if (receivedLength != (ulong)expectedLength)
         {
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 $"CLink read expected {expectedLength} bytes for {typeof(T).Name}, but received {receivedLength} bytes.");
         }
 
@@ -436,12 +436,12 @@ public static class CLinkConnectionExtensions
         this CLinkConnection connection,
         string value,
         TimeSpan timeout,
-        System.Text.Encoding? encoding = null)
+        Encoding? encoding = null)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(value);
 
-        encoding ??= System.Text.Encoding.UTF8;
+        encoding ??= Encoding.UTF8;
         var bytes = encoding.GetBytes(value);
         CLinkExceptionHelpers.ThrowIfFailed(
             connection.SendWait(bytes, timeout),
@@ -452,12 +452,12 @@ public static class CLinkConnectionExtensions
         this CLinkConnection connection,
         TimeSpan timeout,
         int maxByteCount = DefaultMaxStringBytes,
-        System.Text.Encoding? encoding = null)
+        Encoding? encoding = null)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maxByteCount);
 
-        encoding ??= System.Text.Encoding.UTF8;
+        encoding ??= Encoding.UTF8;
         var buffer = new byte[maxByteCount];
         var status = connection.ReceiveWait(buffer, out var receivedLength, timeout);
         if (status == CLinkStatus.BufferTooSmall)
