@@ -8,12 +8,12 @@ internal static class CLinkNativeAddressHelpers
     public static string GetSessionAddress(IntPtr session) => GetAddress(
         session,
         static (IntPtr handle, IntPtr buffer, ulong capacity, out ulong required) => NativeMethods.clink_session_get_address(handle, buffer, capacity, out required),
-        "clink_session_get_address");
+        nameof(NativeMethods.clink_session_get_address));
 
     public static string GetConnectionAddress(IntPtr connection) => GetAddress(
         connection,
         static (IntPtr handle, IntPtr buffer, ulong capacity, out ulong required) => NativeMethods.clink_connection_get_address(handle, buffer, capacity, out required),
-        "clink_connection_get_address");
+        nameof(NativeMethods.clink_connection_get_address));
 
     private static unsafe string GetAddress(IntPtr handle, AddressReader reader, string operationName)
     {
